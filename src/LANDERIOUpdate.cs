@@ -509,9 +509,10 @@ namespace BrivoLio
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any exception while posting ends the app at once, even with showUI set.
+                // Any exception while posting is logged, then ends the app at once, even with showUI set.
+                Logging("IMKeyDelivery", ex.Message, false, false);
                 Application.Exit();
                 this.Close();
             }
