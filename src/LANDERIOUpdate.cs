@@ -1,6 +1,5 @@
 using CalneLia_Common;
 using System;
-using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
 
@@ -618,15 +617,9 @@ namespace BrivoLio
         private void LoggingCol(Common.LoggingObjCollection loggingCol)
         {
             // Entries are replayed in order, each through Logging.
-            foreach (Common.LoggingObj log in loggingCol.ToList())
+            foreach (Common.LoggingObj log in loggingCol)
             {
-                //The columns from LoggingObjCollection to use in the form
-                string EventStr = log.EventStr;
-                string MessageStr = log.MessageStr;
-                bool Success = log.Success;
-                bool ReturnToDash = log.ReturnToDash;
-
-                Logging(EventStr, MessageStr, Success, ReturnToDash);
+                Logging(log.EventStr, log.MessageStr, log.Success, log.ReturnToDash);
                 this.Refresh();
             }
         }
